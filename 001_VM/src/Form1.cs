@@ -1841,8 +1841,8 @@ namespace VM
         string MapPath(string x)
         {
             string basePath = Path.GetFullPath(SimFileParentPath);
-            string full = Path.GetFullPath(basePath + "\\" + x);
-            string prefix = basePath.EndsWith("\\") ? basePath : basePath + "\\";
+            string full = Path.GetFullPath(basePath + Path.DirectorySeparatorChar + x);
+            string prefix = basePath.EndsWith(Path.DirectorySeparatorChar.ToString()) ? basePath : basePath + Path.DirectorySeparatorChar;
             if( !full.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) ) throw new UnauthorizedAccessException();
             return full;
         }
