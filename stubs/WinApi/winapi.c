@@ -62,16 +62,18 @@ void *GetForegroundWindow(void)
     return (void *)w;
 }
 
-/* Mono draws a frame of its own around a form's client window: the client window lies inside a
- * parent window that holds the frame. GetWindowLong measures that frame, and AdjustWindowRect
- * grows a rectangle by the frame of the last window measured. */
+/* Mono counts a frame of its own in a form's size: the form's client X window gets the form's
+ * whole size, and the parent window that shows it has the size of the client area, the frame being
+ * left to a window manager. GetWindowLong measures the frame from the two sizes (the caption on
+ * top, the rest shared by the four sides), and AdjustWindowRect grows a rectangle by the frame of
+ * the last window measured. */
 static RECT frame;
 
 int32_t GetWindowLong(void *hwnd, int32_t index)
 {
     Window client = (Window)hwnd, root, parent, *children;
     unsigned int n, cw, ch, pw, ph, border, depth;
-    int cx, cy, px, py;
+    int cx, cy, px, py, dx, dy;
     if (index != GWL_STYLE || !display()) return 0;
     if (!XQueryTree(display(), client, &root, &parent, &children, &n)) return 0;
     if (children) XFree(children);
@@ -79,10 +81,13 @@ int32_t GetWindowLong(void *hwnd, int32_t index)
     if (parent == root) return 0;
     XGetGeometry(display(), client, &root, &cx, &cy, &cw, &ch, &border, &depth);
     XGetGeometry(display(), parent, &root, &px, &py, &pw, &ph, &border, &depth);
-    frame.left = cx;
-    frame.top = cy;
-    frame.right = (int32_t)pw - (int32_t)cw - cx;
-    frame.bottom = (int32_t)ph - (int32_t)ch - cy;
+    dx = (int)cw - (int)pw;
+    dy = (int)ch - (int)ph;
+    if (dx <= 0 && dy <= 0) return 0;
+    frame.left = dx / 2;
+    frame.right = dx - dx / 2;
+    frame.bottom = dx / 2;
+    frame.top = dy - frame.bottom;
     return WS_CAPTION | WS_THICKFRAME;
 }
 
