@@ -1,0 +1,133 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using Xunit;
+
+public class VmDeviceTests
+{
+    const int Red = 0xFF0000, Green = 0x00FF00, Blue = 0x0000FF, White = 0xFFFFFF, Yellow = 0xFFFF00;
+
+    static int Rgb(Bitmap b, int x, int y)
+    {
+        return b.GetPixel(x, y).ToArgb() & 0xFFFFFF;
+    }
+
+    [Fact]
+    public void PresentShowsWhatTheDrawingOpcodesDrew()
+    {
+        string dir = Host.NewDir();
+        using (Bitmap pic = new Bitmap(4, 2))
+        {
+            for (int x = 0; x < 4; x++)
+                for (int y = 0; y < 2; y++) pic.SetPixel(x, y, x < 2 ? Color.Red : Color.Black);
+            pic.Save(Path.Combine(dir, "pic.bmp"), ImageFormat.Bmp);
+        }
+        File.WriteAllText(Path.Combine(dir, "text.txt"), "not an image");
+        string src = @"
+global
+  dx ∈ Z
+  dy ∈ Z
+  missing ∈ Z
+  notImage ∈ Z
+endglobal
+func main ( ) =
+  auto
+    s ∈ Z
+    h ∈ Z
+  endauto
+  do Clear ( )
+  do DrawBox ( 0 , 0 , 1024 , 768 , " + White + " , " + White + @" , N )
+  do DrawLine ( 10 , 10 , 200 , 10 , " + Red + @" )
+  do DrawBox ( 10 , 30 , 110 , 80 , " + Blue + " , " + Green + @" , N )
+  do DrawEllipse ( 200 , 30 , 300 , 130 , " + Red + " , " + Green + @" , Y )
+  do DrawRBox ( 350 , 30 , 450 , 130 , 20 , 20 , " + Blue + " , " + Yellow + @" , N )
+" + Host.Str("h", "WWW") + @"
+  do DrawText ( h , 30.0 , " + Blue + @" , 500 , 30 , 200 , 100 )
+" + Host.Str("h", "pic.bmp") + @"
+  s ← CreateSurface ( h , N )
+  dx ← SurfaceDX ( s )
+  dy ← SurfaceDY ( s )
+  do Blt ( 600 , 200 , 40 , 20 , s , 0 , 0 , 4 , 2 , N )
+  do Blt ( 700 , 200 , 40 , 20 , s , 0 , 0 , 4 , 2 , Y )
+" + Host.Str("h", "missing.bmp") + @"
+  missing ← CreateSurface ( h , N )
+" + Host.Str("h", "text.txt") + @"
+  notImage ← CreateSurface ( h , N )
+  do Present ( )
+" + Host.Str("h", "shot") + @"
+  do Debug ( h )
+endfunc
+";
+        Bitmap shot = new Bitmap(1024, 768);
+        Host.Run(Host.Compile(dir, src), form =>
+        {
+            Thread.Sleep(300);
+            using (Graphics g = Graphics.FromImage(shot)) g.CopyFromScreen(form.PointToScreen(Point.Empty), Point.Empty, shot.Size);
+        });
+        byte[] d = Host.Data(Host.LastForm);
+        Assert.Equal(new[] { 4, 2, 0, 0 }, new[] { 0, 4, 8, 12 }.Select(i => BitConverter.ToInt32(d, i)));
+        Assert.Equal(White, Rgb(shot, 5, 300));
+        Assert.Equal(Red, Rgb(shot, 100, 10));
+        Assert.Equal(Green, Rgb(shot, 60, 55));
+        Assert.Equal(Blue, Rgb(shot, 10, 55));
+        Assert.Equal(White, Rgb(shot, 250, 80));
+        Assert.Equal(Red, Rgb(shot, 250, 30));
+        Assert.Equal(Yellow, Rgb(shot, 400, 80));
+        Assert.Contains(Blue, Enumerable.Range(500, 200).SelectMany(x => Enumerable.Range(30, 100).Select(y => Rgb(shot, x, y))));
+        Assert.Equal(Red, Rgb(shot, 610, 210));
+        Assert.Equal(0, Rgb(shot, 630, 210));
+        Assert.Equal(Red, Rgb(shot, 710, 210));
+        Assert.Equal(White, Rgb(shot, 730, 210));
+    }
+
+    static void WriteWav(string path)
+    {
+        using (BinaryWriter w = new BinaryWriter(File.Create(path)))
+        {
+            w.Write(Encoding.ASCII.GetBytes("RIFF"));
+            w.Write(36 + 4);
+            w.Write(Encoding.ASCII.GetBytes("WAVEfmt "));
+            w.Write(16);
+            w.Write((short)1);
+            w.Write((short)1);
+            w.Write(8000);
+            w.Write(8000);
+            w.Write((short)1);
+            w.Write((short)8);
+            w.Write(Encoding.ASCII.GetBytes("data"));
+            w.Write(4);
+            w.Write(new byte[] { 128, 130, 128, 126 });
+        }
+    }
+
+    [Fact]
+    public void SoundBuffersKeepTheirVolumeAndRejectWhatIsNoWave()
+    {
+        string dir = Host.NewDir();
+        WriteWav(Path.Combine(dir, "a.wav"));
+        File.WriteAllText(Path.Combine(dir, "b.wav"), "not a wave file");
+        List<string> asm = new List<string>();
+        asm.AddRange(Host.AsmStr("a.wav", 2));
+        asm.AddRange(new[] { "newsndbuf", "mov1 [0], x0", "mov4 [8], x1" });
+        asm.AddRange(new[] { "mov4 x1, [8]", "mov4 x2, -500", "setvolume", "mov1 [1], x0" });
+        asm.AddRange(new[] { "mov4 x2, [8]", "getvolume", "mov1 [2], x0", "mov4 [12], x1" });
+        asm.AddRange(new[] { "mov4 x1, [8]", "mov4 x2, 1", "setvolume", "mov1 [3], x0" });
+        asm.AddRange(new[] { "mov4 x2, [8]", "getvolume", "mov4 [16], x1" });
+        asm.AddRange(new[] { "mov4 x1, [8]", "mov1 x2, true", "play", "mov1 [4], x0" });
+        asm.AddRange(new[] { "mov4 x1, [8]", "stop", "mov1 [5], x0" });
+        asm.AddRange(Host.AsmStr("missing.wav", 2));
+        asm.AddRange(new[] { "newsndbuf", "mov1 [6], x0" });
+        asm.AddRange(Host.AsmStr("b.wav", 2));
+        asm.AddRange(new[] { "newsndbuf", "mov1 [7], x0", "end" });
+        Host.Run(Host.Assemble(dir, asm.ToArray()));
+        byte[] d = Host.Data(Host.LastForm);
+        Assert.Equal(new byte[] { 0xFF, 0xFF, 0xFF, 0x00, 0xFF, 0xFF, 0x00, 0x00 }, d.Take(8).ToArray());
+        Assert.Equal(-500, BitConverter.ToInt32(d, 12));
+        Assert.Equal(-500, BitConverter.ToInt32(d, 16));
+    }
+}
