@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
@@ -129,5 +130,112 @@ endfunc
         Assert.Equal(new byte[] { 0xFF, 0xFF, 0xFF, 0x00, 0xFF, 0xFF, 0x00, 0x00 }, d.Take(8).ToArray());
         Assert.Equal(-500, BitConverter.ToInt32(d, 12));
         Assert.Equal(-500, BitConverter.ToInt32(d, 16));
+    }
+
+    static void Xdo(string args)
+    {
+        using (Process p = Process.Start(new ProcessStartInfo("xdotool", args) { UseShellExecute = false })) p.WaitForExit();
+        Thread.Sleep(300);
+    }
+
+    [Fact]
+    public void KeysButtonsPointerAndWheelAreReadWhileTheWindowHasTheFocus()
+    {
+        string src = @"
+global
+  keyA ∈ bool
+  keyUp ∈ bool
+  bl ∈ bool
+  br ∈ bool
+  bm ∈ bool
+  mx ∈ Z
+  my ∈ Z
+  wheel ∈ Z
+endglobal
+func main ( ) =
+  auto
+    esc ∈ bool
+    late ∈ bool
+    dz ∈ Z
+    h ∈ Z
+    until ∈ R
+    now ∈ R
+  endauto
+" + Host.Str("h", "go") + @"
+  do Debug ( h )
+  until ← Tick ( )
+  until ← until + 30.0
+  |loop
+  do DoEvents ( )
+  keyA ← Key ( 30 )
+  keyUp ← Key ( 200 )
+  bl ← Left ( )
+  br ← Right ( )
+  bm ← Middle ( )
+  mx ← MouseX ( )
+  my ← MouseY ( )
+  dz ← Mouse_dZ ( )
+  wheel ← wheel + dz
+  esc ← Key ( 1 )
+  if esc goto |done
+  now ← Tick ( )
+  late ← now > until
+  if late goto |done
+  goto |loop
+  |done
+endfunc
+";
+        List<string> seen = new List<string>();
+        Thread driver = null;
+        Host.Run(Host.Compile(Host.NewDir(), src), form =>
+        {
+            string id = form.Handle.ToString();
+            driver = new Thread(() =>
+            {
+                Func<string> state = () =>
+                {
+                    byte[] d = Host.Data(form);
+                    return string.Join(" ", d.Take(5).Select(b => b.ToString("X2"))) + " " + BitConverter.ToInt32(d, 5) + " " + BitConverter.ToInt32(d, 9) + " " + (BitConverter.ToInt32(d, 13) > 0 ? "wheel" : "-");
+                };
+                Xdo("mousemove --window " + id + " 100 50");
+                Xdo("keydown a");
+                seen.Add("unfocused a: " + state());
+                Xdo("keyup a");
+                Xdo("windowfocus " + id);
+                Xdo("keydown a");
+                seen.Add("a: " + state());
+                Xdo("keyup a");
+                Xdo("keydown Up");
+                seen.Add("up: " + state());
+                Xdo("keyup Up");
+                seen.Add("released: " + state());
+                Xdo("mousemove --window " + id + " 120 70");
+                Xdo("mousedown 1");
+                seen.Add("left: " + state());
+                Xdo("mouseup 1");
+                Xdo("mousedown 3");
+                seen.Add("right: " + state());
+                Xdo("mouseup 3");
+                Xdo("mousedown 2");
+                seen.Add("middle: " + state());
+                Xdo("mouseup 2");
+                Xdo("click 4");
+                seen.Add("wheel: " + state());
+                Xdo("key Escape");
+            });
+            driver.Start();
+        });
+        driver.Join();
+        Assert.Equal(new[]
+        {
+            "unfocused a: 00 00 00 00 00 100 50 -",
+            "a: FF 00 00 00 00 100 50 -",
+            "up: 00 FF 00 00 00 100 50 -",
+            "released: 00 00 00 00 00 100 50 -",
+            "left: 00 00 FF 00 00 120 70 -",
+            "right: 00 00 00 FF 00 120 70 -",
+            "middle: 00 00 00 00 FF 120 70 -",
+            "wheel: 00 00 00 00 00 120 70 wheel"
+        }, seen);
     }
 }
