@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text;
 using System.Windows.Forms;
 using ASMLib;
 
@@ -85,5 +86,27 @@ static class Host
         string r = name + " ← ArrayCharCreate ( " + s.Length + " )\n";
         for (int i = 0; i < s.Length; i++) r += "do ArrayCharSet ( " + name + " , " + i + " , `" + s[i] + "` )\n";
         return r;
+    }
+    /// <summary>
+    /// A short RIFF/WAVE file: 8-bit mono PCM.
+    /// </summary>
+    public static void WriteWav(string path)
+    {
+        using (BinaryWriter w = new BinaryWriter(File.Create(path)))
+        {
+            w.Write(Encoding.ASCII.GetBytes("RIFF"));
+            w.Write(36 + 4);
+            w.Write(Encoding.ASCII.GetBytes("WAVEfmt "));
+            w.Write(16);
+            w.Write((short)1);
+            w.Write((short)1);
+            w.Write(8000);
+            w.Write(8000);
+            w.Write((short)1);
+            w.Write((short)8);
+            w.Write(Encoding.ASCII.GetBytes("data"));
+            w.Write(4);
+            w.Write(new byte[] { 128, 130, 128, 126 });
+        }
     }
 }

@@ -86,31 +86,11 @@ endfunc
         Assert.Equal(White, Rgb(shot, 730, 210));
     }
 
-    static void WriteWav(string path)
-    {
-        using (BinaryWriter w = new BinaryWriter(File.Create(path)))
-        {
-            w.Write(Encoding.ASCII.GetBytes("RIFF"));
-            w.Write(36 + 4);
-            w.Write(Encoding.ASCII.GetBytes("WAVEfmt "));
-            w.Write(16);
-            w.Write((short)1);
-            w.Write((short)1);
-            w.Write(8000);
-            w.Write(8000);
-            w.Write((short)1);
-            w.Write((short)8);
-            w.Write(Encoding.ASCII.GetBytes("data"));
-            w.Write(4);
-            w.Write(new byte[] { 128, 130, 128, 126 });
-        }
-    }
-
     [Fact]
     public void SoundBuffersKeepTheirVolumeAndRejectWhatIsNoWave()
     {
         string dir = Host.NewDir();
-        WriteWav(Path.Combine(dir, "a.wav"));
+        Host.WriteWav(Path.Combine(dir, "a.wav"));
         File.WriteAllText(Path.Combine(dir, "b.wav"), "not a wave file");
         List<string> asm = new List<string>();
         asm.AddRange(Host.AsmStr("a.wav", 2));
