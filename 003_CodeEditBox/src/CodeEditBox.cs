@@ -138,7 +138,7 @@ namespace CodeEditBox
         }
         public void InsertOrReplaceText(string text)
         {
-            if (text == "") return;
+            if (text == "" && CursorDX == 0) return;
             if (CursorDX == 0)
             {
                 TextLines[CursorY] = TextLines[CursorY].Substring(0, CursorX) + text + TextLines[CursorY].Substring(CursorX);
