@@ -223,4 +223,44 @@ public class EditorTests
             Assert.Equal("li_ne" + (80 - visible + 2), h.Box.GetLine(h.Box.GetCurrentLineID()));
         }
     }
+
+    static string Xdotool(string args)
+    {
+        ProcessStartInfo start = new ProcessStartInfo("timeout", "20 xdotool " + args) { UseShellExecute = false, RedirectStandardOutput = true };
+        using (Process x = Process.Start(start))
+        {
+            string output = x.StandardOutput.ReadToEnd().Trim();
+            x.WaitForExit();
+            return output;
+        }
+    }
+
+    [Fact]
+    public void TheEditorExampleShowsTheFileAndTheLineClicked()
+    {
+        string file = Path.Combine(Host.NewDir(), "prog.src");
+        File.WriteAllText(file, "func main ( ) =\n  do Clear ( )\nendfunc\n");
+        string exeDir = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../examples/Editor/bin/Debug/net48"));
+        using (Process editor = Process.Start(new ProcessStartInfo("mono", "Editor.exe " + file) { WorkingDirectory = exeDir, UseShellExecute = false }))
+        {
+            try
+            {
+                string id = Xdotool("search --sync --name prog.src").Split('\n')[0];
+                Assert.Equal(file, Xdotool("getwindowname " + id));
+                Xdotool("mousemove --window " + id + " 20 16 click 1");
+                string title = null;
+                for (int i = 0; i < 50 && (title == null || !title.EndsWith("line 2")); i++)
+                {
+                    Thread.Sleep(100);
+                    title = Xdotool("getwindowname " + id);
+                }
+                Assert.Equal(file + " - line 2", title);
+                Assert.False(editor.HasExited);
+            }
+            finally
+            {
+                if (!editor.HasExited) editor.Kill();
+            }
+        }
+    }
 }

@@ -165,4 +165,21 @@ endfunc
         Assert.Equal(new Size(1024, 768), client);
         Assert.InRange(watch.Elapsed.TotalSeconds, 0.9, 3.0);
     }
+
+    [Fact]
+    public void TheVmStartRunsTheProgramToItsEndAndExits()
+    {
+        string dir = Host.NewDir();
+        List<string> asm = new List<string>();
+        asm.AddRange(Host.AsmStr("done.txt", 2));
+        asm.AddRange(new[] { "newwriter", "closewriter", "end" });
+        string sim = Host.Assemble(dir, asm.ToArray());
+        string vm = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "VM.exe");
+        using (Process p = Process.Start(new ProcessStartInfo("mono", "\"" + vm + "\" \"" + sim + "\"") { UseShellExecute = false }))
+        {
+            Assert.True(p.WaitForExit(30000));
+            Assert.Equal(0, p.ExitCode);
+        }
+        Assert.True(File.Exists(Path.Combine(dir, "done.txt")));
+    }
 }
