@@ -147,7 +147,7 @@ endfunc
         string dir = Host.NewDir();
         string good = Path.Combine(dir, "good.src"), bad = Path.Combine(dir, "bad.src");
         File.WriteAllText(good, "func main ( ) =\n  do Clear ( )\nendfunc\n");
-        File.WriteAllText(bad, "// wrong\nfunc main ( ) =\n  do Clear ( Y )\nendfunc\n");
+        File.WriteAllText(bad, "// wrong\nfunc main ( ) =\n  do Debug ( Y )\nendfunc\n");
         StringWriter err = new StringWriter();
         TextWriter old = Console.Error;
         Console.SetError(err);

@@ -177,7 +177,13 @@ endfunc
                     byte[] d = Host.Data(form);
                     return string.Join(" ", d.Take(5).Select(b => b.ToString("X2"))) + " " + BitConverter.ToInt32(d, 5) + " " + BitConverter.ToInt32(d, 9) + " " + (BitConverter.ToInt32(d, 13) > 0 ? "wheel" : "-");
                 };
-                Xdo("mousemove --window " + id + " 100 50");
+                // Each doe puts the pointer back where the VM saw it last, so a move that falls
+                // between its read and its SetCursorPos is undone: move until the VM sees it.
+                Action<int, int> moveTo = (x, y) =>
+                {
+                    for (int i = 0; i < 10 && !state().Contains(" " + x + " " + y + " "); i++) Xdo("mousemove --window " + id + " " + x + " " + y);
+                };
+                moveTo(100, 50);
                 Xdo("keydown a");
                 seen.Add("unfocused a: " + state());
                 Xdo("keyup a");
@@ -189,7 +195,7 @@ endfunc
                 seen.Add("up: " + state());
                 Xdo("keyup Up");
                 seen.Add("released: " + state());
-                Xdo("mousemove --window " + id + " 120 70");
+                moveTo(120, 70);
                 Xdo("mousedown 1");
                 seen.Add("left: " + state());
                 Xdo("mouseup 1");
