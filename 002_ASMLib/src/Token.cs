@@ -1,9 +1,7 @@
-public struct Token
-{
+public struct Token {
     public TokenType Type;
     public string Val;
-    public Token(TokenType type, string val)
-    {
+    public Token(TokenType type, string val) {
         Type = type;
         Val = val;
     }
