@@ -87,6 +87,27 @@ endfunc
     }
 
     [Fact]
+    public void AFailedDrawTextReportsFailureAndLaterDrawsStillShow()
+    {
+        List<string> asm = new List<string>(Host.AsmStr("WWW", 1));
+        asm.AddRange(new[] { "mov8 x2, 0.0", "mov4 x3, " + Blue, "mov4 x4, 10", "mov4 x5, 10", "mov4 x6, 200", "mov4 x7, 100", "drawtext", "mov1 [0], x0" });
+        asm.AddRange(new[] { "mov4 x1, 50", "mov4 x2, 50", "mov4 x3, 150", "mov4 x4, 150", "mov4 x5, " + Red, "mov4 x6, " + Red, "mov1 x7, false", "drawbox" });
+        asm.AddRange(Host.AsmStr("WWW", 1));
+        asm.AddRange(new[] { "mov8 x2, 20.0", "mov4 x3, " + Blue, "mov4 x4, 10", "mov4 x5, 160", "mov4 x6, 200", "mov4 x7, 40", "drawtext", "mov1 [1], x0", "present" });
+        asm.AddRange(Host.AsmStr("shot", 0));
+        asm.AddRange(new[] { "debug", "end" });
+        Bitmap shot = new Bitmap(200, 200);
+        Host.Run(Host.Assemble(Host.NewDir(), asm.ToArray()), form =>
+        {
+            Thread.Sleep(300);
+            using (Graphics g = Graphics.FromImage(shot)) g.CopyFromScreen(form.PointToScreen(Point.Empty), Point.Empty, shot.Size);
+        });
+        Assert.Equal(new byte[] { 0x00, 0xFF }, Host.Data(Host.LastForm).Take(2).ToArray());
+        Assert.Equal(Red, Rgb(shot, 100, 100));
+        Assert.Contains(Blue, Enumerable.Range(10, 190).SelectMany(x => Enumerable.Range(160, 40).Select(y => Rgb(shot, x, y))));
+    }
+
+    [Fact]
     public void SoundBuffersKeepTheirVolumeAndRejectWhatIsNoWave()
     {
         string dir = Host.NewDir();

@@ -1331,14 +1331,20 @@ namespace VM
                             byte[] buf = Heap[BitConverter.ToUInt32(X[1], 0)];
                             StringBuilder sb = new StringBuilder(buf.Length / 2);
                             for( int i = 0; i < buf.Length; i += 2 ) sb.Append(BitConverter.ToChar(buf, i));
-                            // The DC must be released even on a failed draw. If DrawString throws
-                            // here, the surface stays locked to GDI.
+                            // The DC is released even on a failed draw, so the surface does not
+                            // stay locked to GDI.
                             IntPtr hdc = BackSurf.GetDc();
-                            Graphics g = Graphics.FromHdc(hdc);
-                            // The size in X2 is a double in points. Alpha is forced to 255, so the
-                            // text is always opaque.
-                            g.DrawString(sb.ToString(), new Font("", (float)BitConverter.ToDouble(X[2], 0)), new SolidBrush(Color.FromArgb(255, Color.FromArgb(BitConverter.ToInt32(X[3], 0)))), new RectangleF(BitConverter.ToInt32(X[4], 0), BitConverter.ToInt32(X[5], 0), BitConverter.ToInt32(X[6], 0), BitConverter.ToInt32(X[7], 0)));
-                            BackSurf.ReleaseDc(hdc);
+                            try
+                            {
+                                Graphics g = Graphics.FromHdc(hdc);
+                                // The size in X2 is a double in points. Alpha is forced to 255, so the
+                                // text is always opaque.
+                                g.DrawString(sb.ToString(), new Font("", (float)BitConverter.ToDouble(X[2], 0)), new SolidBrush(Color.FromArgb(255, Color.FromArgb(BitConverter.ToInt32(X[3], 0)))), new RectangleF(BitConverter.ToInt32(X[4], 0), BitConverter.ToInt32(X[5], 0), BitConverter.ToInt32(X[6], 0), BitConverter.ToInt32(X[7], 0)));
+                            }
+                            finally
+                            {
+                                BackSurf.ReleaseDc(hdc);
+                            }
                         }
                         catch( Exception )
                         {
