@@ -208,7 +208,9 @@ endfunc
                 Xdo("keydown a");
                 seen.Add("unfocused a: " + state());
                 Xdo("keyup a");
-                Xdo("windowfocus " + id);
+                // As a window manager does: the focus goes to the outer X window that carries
+                // the title (here "go"), the parent of the form's Handle.
+                Xdo("search --onlyvisible --name ^go$ windowfocus");
                 Xdo("keydown a");
                 seen.Add("a: " + state());
                 Xdo("keyup a");

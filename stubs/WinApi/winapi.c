@@ -52,14 +52,20 @@ int32_t SetCursorPos(int32_t x, int32_t y)
     return 1;
 }
 
-/* The window that holds the X input focus. */
+/* Under Mono a form is two X windows: an outer one that carries the title, which a window manager
+ * focuses, and inside it the form's own window (its Handle). GetWindowLong keeps the pair of the
+ * last window it measured. */
+static Window form, outer;
+
+/* The window that holds the X input focus; while that is the form's outer window, the form's own
+ * window, as Windows answers with the form's top-level window. */
 void *GetForegroundWindow(void)
 {
     Window w;
     int revert;
     if (!display()) return NULL;
     XGetInputFocus(display(), &w, &revert);
-    return (void *)w;
+    return (void *)(outer && w == outer ? form : w);
 }
 
 /* Mono counts a frame of its own in a form's size: the form's client X window gets the form's
@@ -79,6 +85,8 @@ int32_t GetWindowLong(void *hwnd, int32_t index)
     if (children) XFree(children);
     memset(&frame, 0, sizeof frame);
     if (parent == root) return 0;
+    form = client;
+    outer = parent;
     XGetGeometry(display(), client, &root, &cx, &cy, &cw, &ch, &border, &depth);
     XGetGeometry(display(), parent, &root, &px, &py, &pw, &ph, &border, &depth);
     dx = (int)cw - (int)pw;
