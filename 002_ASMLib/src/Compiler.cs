@@ -529,6 +529,10 @@ public static class Compiler {
             && fn.Lines[i].Stmt[0].Type == TokenType.Key
             && fn.Lines[i].Stmt[0].Val == "ret") {
                 fn.Lines[i].OutputStmt.Kind = OutputStmtKind.Ret;
+                // A function with a declared return type must return a value.
+                if (fn.RetType != Types.Err) {
+                    throw new MyException(fn.Lines[i].Ln);
+                }
             } else
             // ret <val>
             if (fn.Lines[i].Stmt.Count == 2
