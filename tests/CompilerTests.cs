@@ -148,12 +148,15 @@ endfunc
         string good = Path.Combine(dir, "good.src"), bad = Path.Combine(dir, "bad.src");
         File.WriteAllText(good, "func main ( ) =\n  do Clear ( )\nendfunc\n");
         File.WriteAllText(bad, "// wrong\nfunc main ( ) =\n  do Debug ( Y )\nendfunc\n");
+        // A longer file already there is replaced, not overwritten in part.
+        File.WriteAllBytes(Path.Combine(dir, "good.sim"), Enumerable.Repeat((byte)0xFF, 100000).ToArray());
         StringWriter err = new StringWriter();
         TextWriter old = Console.Error;
         Console.SetError(err);
         try
         {
             Assert.Equal(0, Program.Main(new[] { good, Path.Combine(dir, "good.sim") }));
+            Assert.Equal(0, Program.Main(new[] { good, Path.Combine(dir, "fresh.sim") }));
             Assert.Equal(1, Program.Main(new[] { bad, Path.Combine(dir, "bad.sim") }));
         }
         finally
@@ -161,7 +164,7 @@ endfunc
             Console.SetError(old);
         }
         Assert.Contains("line 3", err.ToString());
-        Assert.True(File.Exists(Path.Combine(dir, "good.sim")));
+        Assert.Equal(File.ReadAllBytes(Path.Combine(dir, "fresh.sim")), File.ReadAllBytes(Path.Combine(dir, "good.sim")));
         Assert.False(File.Exists(Path.Combine(dir, "bad.sim")));
     }
 }

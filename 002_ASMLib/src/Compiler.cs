@@ -1198,14 +1198,14 @@ public static class Compiler {
     /// the same assembly.
     /// </summary>
     public static void GenSimFile(List<String> asmLines, string libAsmPath, string outputFilePath) {
-        FileStream fa = new FileStream(libAsmPath, FileMode.OpenOrCreate);
+        FileStream fa = new FileStream(libAsmPath, FileMode.Open);
         StreamReader fr = new StreamReader(fa);
         while (!fr.EndOfStream) {
             asmLines.Add(fr.ReadLine());
         }
         fr.Close();
 
-        FileStream f = new FileStream(outputFilePath, FileMode.OpenOrCreate);
+        FileStream f = new FileStream(outputFilePath, FileMode.Create);
         Assembler.Assemble(asmLines, f);
     }
 
