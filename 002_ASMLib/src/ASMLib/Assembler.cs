@@ -385,18 +385,26 @@ namespace ASMLib
                         {
                             case TokenType.X:
                                 op.DestAddressing = Addressing.X;
+                                // [Rule] Only 16 registers exist, x0 to x15.
+                                if (Byte.Parse(tokens[x][label == null ? 1 : 2].Value.Substring(1)) > 15) { throw new Exception(); }
                                 break;
                             case TokenType.HP:
                                 op.DestAddressing = Addressing.HP;
                                 break;
                             case TokenType.Data:
                                 op.DestAddressing = Addressing.Data;
+                                // Data and Stack addresses are written as 4-byte integers, so one
+                                // that does not fit fails on this line.
+                                Int32.Parse(tokens[x][label == null ? 1 : 2].Value);
                                 break;
                             case TokenType.Stack:
                                 op.DestAddressing = Addressing.Stack;
+                                Int32.Parse(tokens[x][label == null ? 1 : 2].Value);
                                 break;
                             case TokenType.Heap:
                                 op.DestAddressing = Addressing.Heap;
+                                // The heap operand names the register that holds the offset.
+                                if (Byte.Parse(tokens[x][label == null ? 1 : 2].Value) > 15) { throw new Exception(); }
                                 break;
                         }
                         op.Dest = tokens[x][label == null ? 1 : 2].Value;
@@ -432,6 +440,7 @@ namespace ASMLib
                             case TokenType.X:
                                 op.SrcIsLabelValue = false;
                                 op.SrcAddressing = Addressing.X;
+                                if (Byte.Parse(tokens[x][label == null ? 3 : 4].Value.Substring(1)) > 15) { throw new Exception(); }
                                 break;
                             case TokenType.HP:
                                 op.SrcIsLabelValue = false;
@@ -440,14 +449,17 @@ namespace ASMLib
                             case TokenType.Data:
                                 op.SrcIsLabelValue = false;
                                 op.SrcAddressing = Addressing.Data;
+                                Int32.Parse(tokens[x][label == null ? 3 : 4].Value);
                                 break;
                             case TokenType.Stack:
                                 op.SrcIsLabelValue = false;
                                 op.SrcAddressing = Addressing.Stack;
+                                Int32.Parse(tokens[x][label == null ? 3 : 4].Value);
                                 break;
                             case TokenType.Heap:
                                 op.SrcIsLabelValue = false;
                                 op.SrcAddressing = Addressing.Heap;
+                                if (Byte.Parse(tokens[x][label == null ? 3 : 4].Value) > 15) { throw new Exception(); }
                                 break;
                         }
                         op.Src = tokens[x][label == null ? 3 : 4].Value;
@@ -980,8 +992,8 @@ namespace ASMLib
                                 bin.Write(Int32.Parse(m.Dest));//Exception
                                 break;
                             case Addressing.Heap:
-                                // The heap operand is written as a single byte, so its number must
-                                // be between 0 and 255 or Byte.Parse throws.
+                                // The heap operand is written as a single byte, the number of its
+                                // register, which pass 2 has checked to be 0 to 15.
                                 bin.Write(Byte.Parse(m.Dest));//Exception cf. alloc syscall
                                 break;
                         }
