@@ -18,15 +18,18 @@ sealed class EditorHost : IDisposable
     public readonly CodeEditBox.CodeEditBox Box = new CodeEditBox.CodeEditBox();
     public int Changes, Clicks;
 
-    public EditorHost(string text)
+    public EditorHost(string text, bool listen = true)
     {
         Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
         Form.ClientSize = new Size(400, 300);
         Box.Dock = DockStyle.Fill;
         Compiler.SetupKeys();
         Box.Keywords = Compiler.Keys.ToArray();
-        Box.TextChanged += (s, e) => Changes++;
-        Box.ViewMouseClick += (s, e) => Clicks++;
+        if (listen)
+        {
+            Box.TextChanged += (s, e) => Changes++;
+            Box.ViewMouseClick += (s, e) => Clicks++;
+        }
         Form.Controls.Add(Box);
         Form.Show();
         Application.DoEvents();
@@ -47,6 +50,10 @@ sealed class EditorHost : IDisposable
     public void Command(Keys keys)
     {
         Call(Box, "ProcessCmdKey", new Message(), keys);
+    }
+    public void Click(int x, int y)
+    {
+        Call(Box, "View_MouseClick", Box, new MouseEventArgs(MouseButtons.Left, 1, x, y, 0));
     }
     public void Dispose()
     {
@@ -119,6 +126,25 @@ public class EditorTests
             h.Type("|");
             Assert.Equal("    a   |   |b    c", h.Box.GetText());
             Assert.Equal(7, h.Changes);
+        }
+    }
+
+    [Fact]
+    public void AHostWithoutHandlersCanEditAndClickAndControlCharactersInsertNothing()
+    {
+        using (EditorHost h = new EditorHost("ab", false))
+        {
+            h.Command(Keys.End);
+            h.Type("c\u001b\u0007");
+            h.Command(Keys.Tab);
+            h.Shortcut(Keys.Control | Keys.G);
+            h.Box.SelectText(0, 0, 1);
+            h.Shortcut(Keys.Control | Keys.X);
+            h.Shortcut(Keys.Control | Keys.V);
+            Assert.Equal("abc ←", h.Box.GetText());
+            h.Click(3 * 7 + 2, 5);
+            h.Type("|");
+            Assert.Equal("abc| ←", h.Box.GetText());
         }
     }
 

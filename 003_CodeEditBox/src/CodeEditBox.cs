@@ -65,6 +65,10 @@ namespace CodeEditBox
         }
         public void LoadText(string text)
         {
+            // The scroll bars go back to the start while the old text and its colours still match
+            // for the repaint that this causes.
+            HScroll.Value = 0;
+            VScroll.Value = 0;
             TextLines = new List<string>();
             // Windows line breaks are normalised to single newlines, and each tab becomes one
             // space. A single space per tab keeps one character per grid column.
@@ -204,6 +208,7 @@ namespace CodeEditBox
                         }
                     }
                 }
+            f.Dispose();
             // The caret is drawn last, as a vertical line one cell high at the left edge of column
             // CursorX.
             g.DrawLine(Pens.Black, (CursorX - ViewX) * 7 + 1, (CursorY - ViewY) * 11, (CursorX - ViewX) * 7 + 1, (CursorY - ViewY) * 11 + 11);
@@ -434,8 +439,9 @@ namespace CodeEditBox
                 CursorX += r.Length;
                 CursorDX = 0;
                 Highlight(CursorY);
+                CheckScroll();
                 View.Refresh();
-                TextChanged(this, new EventArgs());
+                TextChanged?.Invoke(this, new EventArgs());
                 return true;
             }
             else if (keyData == Keys.Up)
@@ -583,7 +589,7 @@ namespace CodeEditBox
                     Highlight(CursorY);
                     CheckScroll();
                     View.Refresh();
-                    TextChanged(this, new EventArgs());
+                    TextChanged?.Invoke(this, new EventArgs());
                 }
                 else if(e.KeyCode == Keys.V)
                 {
@@ -603,7 +609,7 @@ namespace CodeEditBox
                     Highlight(CursorY);
                     CheckScroll();
                     View.Refresh();
-                    TextChanged(this, new EventArgs());
+                    TextChanged?.Invoke(this, new EventArgs());
                 }
                 else
                 {
@@ -637,7 +643,7 @@ namespace CodeEditBox
                 Highlight(CursorY);
                 CheckScroll();
                 View.Refresh();
-                TextChanged(this, new EventArgs());
+                TextChanged?.Invoke(this, new EventArgs());
             }
         }
 
@@ -708,7 +714,7 @@ namespace CodeEditBox
                 Highlight(CursorY - 1);
                 Highlight(CursorY);
             }
-            else //Char
+            else if (!char.IsControl(e.KeyChar)) //Char
             {
                 if (CursorDX == 0)
                 {
@@ -735,7 +741,7 @@ namespace CodeEditBox
             View.Refresh();
             // This is raised for every key that reaches KeyPress, including Backspace at the start
             // of the first line, where nothing changes.
-            TextChanged(this, new EventArgs());
+            TextChanged?.Invoke(this, new EventArgs());
         }
 
         /// <summary>
@@ -754,7 +760,7 @@ namespace CodeEditBox
             CursorDX = 0;
             CheckScroll();
             View.Refresh();
-            ViewMouseClick(this, new EventArgs());
+            ViewMouseClick?.Invoke(this, new EventArgs());
         }
 
         private void VScroll_ValueChanged(object sender, EventArgs e)
