@@ -1195,8 +1195,14 @@ namespace VM
                             // video memory runs out, and that is reported as flag 0.
                             desc.SurfaceCaps.VideoMemory = X[3][0] != 0x00;
                             FileStream fs = new FileStream(MapPath(sb.ToString()), FileMode.Open, FileAccess.Read, FileShare.None);
-                            surf = new Surface(fs, desc, DevDraw);
-                            fs.Close();
+                            try
+                            {
+                                surf = new Surface(fs, desc, DevDraw);
+                            }
+                            finally
+                            {
+                                fs.Close();
+                            }
                             ColorKey key = new ColorKey();
                             key.ColorSpaceHighValue = 0;
                             key.ColorSpaceLowValue = 0;
@@ -1336,10 +1342,14 @@ namespace VM
                             IntPtr hdc = BackSurf.GetDc();
                             try
                             {
-                                Graphics g = Graphics.FromHdc(hdc);
                                 // The size in X2 is a double in points. Alpha is forced to 255, so the
                                 // text is always opaque.
-                                g.DrawString(sb.ToString(), new Font("", (float)BitConverter.ToDouble(X[2], 0)), new SolidBrush(Color.FromArgb(255, Color.FromArgb(BitConverter.ToInt32(X[3], 0)))), new RectangleF(BitConverter.ToInt32(X[4], 0), BitConverter.ToInt32(X[5], 0), BitConverter.ToInt32(X[6], 0), BitConverter.ToInt32(X[7], 0)));
+                                using( Graphics g = Graphics.FromHdc(hdc) )
+                                using( Font font = new Font("", (float)BitConverter.ToDouble(X[2], 0)) )
+                                using( SolidBrush brush = new SolidBrush(Color.FromArgb(255, Color.FromArgb(BitConverter.ToInt32(X[3], 0)))) )
+                                {
+                                    g.DrawString(sb.ToString(), font, brush, new RectangleF(BitConverter.ToInt32(X[4], 0), BitConverter.ToInt32(X[5], 0), BitConverter.ToInt32(X[6], 0), BitConverter.ToInt32(X[7], 0)));
+                                }
                             }
                             finally
                             {
