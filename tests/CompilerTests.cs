@@ -136,7 +136,7 @@ endfunc
     public void TheAssemblerReportsTheBadLineAndResolvesForwardLabels()
     {
         Assert.Equal(2, Assert.Throws<Assembler.MyException>(() => Host.Assemble(Host.NewDir(), "mov4 x1, 1", "", "add4 x1, x1, x2", "end")).LineID);
-        // [Rule] x0 to x15 also for a mov's registers.
+        // x0 to x15 also for a mov's registers.
         Assert.Equal(1, Assert.Throws<Assembler.MyException>(() => Host.Assemble(Host.NewDir(), "mov4 x1, 1", "mov4 x16, 1", "end")).LineID);
         Assert.Equal(1, Assert.Throws<Assembler.MyException>(() => Host.Assemble(Host.NewDir(), "mov4 x1, 1", "mov4 x1, x16", "end")).LineID);
         Host.Run(Host.Assemble(Host.NewDir(), "mov4 x0, later", "jmp x0", "mov4 [0], 1", "later: mov4 [4], 2", "end"));

@@ -76,7 +76,7 @@ namespace ASMLib
             div8,
             mod,
             /// <summary>
-            /// [Rule] Opcodes from nop through ret take their values from declaration order, so
+            /// Opcodes from nop through ret take their values from declaration order, so
             /// inserting or reordering a member changes the byte written for every later opcode and
             /// breaks existing bytecode.
             /// </summary>
@@ -184,7 +184,7 @@ namespace ASMLib
             setvolume,
             play,
             /// <summary>
-            /// [Rule] CheckIdentifier and CheckLabelMark scan every value from 0 up to stop, so
+            /// CheckIdentifier and CheckLabelMark scan every value from 0 up to stop, so
             /// stop must stay the last member or opcodes declared after it will not be recognized.
             /// </summary>
             stop
@@ -193,7 +193,7 @@ namespace ASMLib
 
         #region private enum Addressing : int { ... }
         /// <summary>
-        /// [Rule] These values are written as the addressing byte of a mov, so their order is part
+        /// These values are written as the addressing byte of a mov, so their order is part
         /// of the bytecode format.
         /// </summary>
         private enum Addressing : int
@@ -385,7 +385,7 @@ namespace ASMLib
                         {
                             case TokenType.X:
                                 op.DestAddressing = Addressing.X;
-                                // [Rule] Only 16 registers exist, x0 to x15.
+                                // Only 16 registers exist, x0 to x15.
                                 if (Byte.Parse(tokens[x][label == null ? 1 : 2].Value.Substring(1)) > 15) { throw new Exception(); }
                                 break;
                             case TokenType.HP:
@@ -477,7 +477,7 @@ namespace ASMLib
                             if (tokens[x][label == null ? 1 : 2].Type != TokenType.X) { throw new Exception(); }
                             // Substring(1) drops the leading 'x', so "x12" becomes register 12.
                             Byte xbyte = Byte.Parse(tokens[x][label == null ? 1 : 2].Value.Substring(1));
-                            // [Rule] Only 16 registers exist, x0 to x15.
+                            // Only 16 registers exist, x0 to x15.
                             if (xbyte > 15) { throw new Exception(); }
                             xs.Add(xbyte);
                             if (tokens[x].Count >= (label == null ? 3 : 4))
@@ -521,7 +521,7 @@ namespace ASMLib
                                 }
                             }
                         }
-                        // [Rule] Registers within one instruction must all be distinct. For
+                        // Registers within one instruction must all be distinct. For
                         // example, "add4 x1, x1, x2" is an error.
                         if (xs.Count > 1)
                         {
@@ -1502,7 +1502,7 @@ namespace ASMLib
 
         #region private static UInt32 CalcCodeSize(Object x) { ... }
         /// <summary>
-        /// [Rule] Must return the exact byte count the write loop in Assemble emits for x: 1 for
+        /// Must return the exact byte count the write loop in Assemble emits for x: 1 for
         /// the opcode plus, per operand, 1 addressing byte and its payload. For example, "mov8 x1,
         /// 2.5" is 1 + (1+1) + (1+8) = 12 bytes.
         /// </summary>
