@@ -79,7 +79,7 @@ namespace CodeEditBox
             this.Margin = new System.Windows.Forms.Padding(4);
             this.Name = "CodeEditBox";
             this.Size = new System.Drawing.Size(225, 225);
-            this.Load += new System.EventHandler(this.UserControl1_Load);
+            this.Load += new System.EventHandler(this.CodeEditBox_Load);
             this.KeyDown += new System.Windows.Forms.KeyEventHandler(this.CodeEditBox_KeyDown);
             this.KeyPress += new System.Windows.Forms.KeyPressEventHandler(this.CodeEditBox_KeyPress);
             this.Resize += new System.EventHandler(this.CodeEditBox_Resize);

@@ -358,7 +358,7 @@ namespace CodeEditBox
             
         }
 
-        private void UserControl1_Load(object sender, EventArgs e)
+        private void CodeEditBox_Load(object sender, EventArgs e)
         {
             View.Visible = true;
             HScroll.Visible = true;
