@@ -1347,12 +1347,12 @@ namespace ASMLib
             else if (l[i] == 's')
             {//[sp-132] Stack
                 i++;
-                goto TS;
+                goto TokenTypeStack;
             }
             else if (l[i] == 'h')
             {//[hp->x12] Heap
                 i++;
-                goto TH;
+                goto TokenTypeHeap;
             }
             else { throw new Exception(); }
             while (true)
@@ -1371,7 +1371,7 @@ namespace ASMLib
             i++;
             token.Type = TokenType.Data;
             return token;
-        TS:
+        TokenTypeStack:
             if (i >= l.Length) { throw new Exception(); }
             if (l[i] == 'p') { i++; }
             else { throw new Exception(); }
@@ -1402,7 +1402,7 @@ namespace ASMLib
             i++;
             token.Type = TokenType.Stack;
             return token;
-        TH:
+        TokenTypeHeap:
             if (i >= l.Length) { throw new Exception(); }
             if (l[i] == 'p') { i++; }
             else { throw new Exception(); }
