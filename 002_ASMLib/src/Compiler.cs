@@ -1669,14 +1669,14 @@ public static class Compiler {
                 }
 
                 // params.
-                int index_rParam = 2;
+                int index_openParen = 2;
                 // ")" sits at Max-1 without a return type and at Max-3 with one.
-                int index_lParam = FunctionList.End.RetType == Types.Err ? (tokenLines[i].Tokens.Max - 1) : (tokenLines[i].Tokens.Max - 3);
-                if (tokenLines[i].Tokens[index_rParam].Type != TokenType.Op || tokenLines[i].Tokens[index_rParam].Val != "("
-                || tokenLines[i].Tokens[index_lParam].Type != TokenType.Op || tokenLines[i].Tokens[index_lParam].Val != ")") { throw new MyException(tokenLines[i].LineNumber); }
+                int index_closeParen = FunctionList.End.RetType == Types.Err ? (tokenLines[i].Tokens.Max - 1) : (tokenLines[i].Tokens.Max - 3);
+                if (tokenLines[i].Tokens[index_openParen].Type != TokenType.Op || tokenLines[i].Tokens[index_openParen].Val != "("
+                || tokenLines[i].Tokens[index_closeParen].Type != TokenType.Op || tokenLines[i].Tokens[index_closeParen].Val != ")") { throw new MyException(tokenLines[i].LineNumber); }
 
-                if (index_lParam - index_rParam > 1) {
-                    ListEx<ListEx<Token>> rawParams = tokenLines[i].Tokens.Sub(index_rParam + 1, index_lParam - 1).Split(
+                if (index_closeParen - index_openParen > 1) {
+                    ListEx<ListEx<Token>> rawParams = tokenLines[i].Tokens.Sub(index_openParen + 1, index_closeParen - 1).Split(
                         new Token(TokenType.Op, ","), (a, b) => a.Type == b.Type && a.Val == b.Val);
                     foreach (ListEx<Token> rawParam in rawParams) {
                         if (rawParam.Count == 3
