@@ -69,15 +69,13 @@ public static class Compiler {
     public static void OutputStmts(Function fn) {
         for (int i = 0; i <= fn.Lines.Max; i++) {
             fn.Lines[i].OutputStmt = new OutputStmt();
-            string resultLabel = null;
 
             // A line consisting of a label token alone becomes a label definition with no code of
             // its own.
             if (fn.Lines[i].Stmt.Count == 1
             && fn.Lines[i].Stmt[0].Type == TokenType.Label) {
                 // nop.
-                resultLabel = fn.Lines[i].Stmt[0].Val;
-                fn.Lines[i].OutputStmt.Label = resultLabel;
+                fn.Lines[i].OutputStmt.Label = fn.Lines[i].Stmt[0].Val;
                 fn.Lines[i].OutputStmt.Kind = OutputStmtKind.Nop;
             } else
             // do <operator/function>(<param-list>)
