@@ -671,7 +671,7 @@ namespace VM
                         byte x = Code[IP++];
                         // timeGetTime returns milliseconds since the system started, so this gives
                         // seconds. The int wraps after about 24.8 days and then goes negative.
-                        BitConverter.GetBytes((double)timeGetTime() / 1000.0).CopyTo(X[x], 0);
+                        BitConverter.GetBytes(timeGetTime() / 1000.0).CopyTo(X[x], 0);
                         break;
                     }
                     case Opcode.ticksh:
@@ -679,7 +679,7 @@ namespace VM
                         byte x = Code[IP++];
                         // Dividing seconds by 0.864 turns 86400 seconds into 100000 units, so a
                         // day has 100000 ticks (for example 864 s → 1000).
-                        BitConverter.GetBytes((double)timeGetTime() / 1000.0 / 0.864).CopyTo(X[x], 0);
+                        BitConverter.GetBytes(timeGetTime() / 1000.0 / 0.864).CopyTo(X[x], 0);
                         break;
                     }
                     case Opcode.new_:
@@ -1393,7 +1393,7 @@ namespace VM
                         {
                             // DirectSound volume is attenuation in hundredths of a decibel, from 0
                             // (full) down to -10000.
-                            BitConverter.GetBytes(((Microsoft.DirectX.DirectSound.Buffer)((SecondaryBuffer)ExObjects[BitConverter.ToUInt32(X[2], 0)])).Volume).CopyTo(X[1], 0);
+                            BitConverter.GetBytes(((SecondaryBuffer)ExObjects[BitConverter.ToUInt32(X[2], 0)]).Volume).CopyTo(X[1], 0);
                         }
                         catch( Exception )
                         {
@@ -1406,7 +1406,7 @@ namespace VM
                         X[0][0] = 0xFF;
                         try
                         {
-                            ((Microsoft.DirectX.DirectSound.Buffer)((SecondaryBuffer)ExObjects[BitConverter.ToUInt32(X[1], 0)])).Volume = BitConverter.ToInt32(X[2], 0);
+                            ((SecondaryBuffer)ExObjects[BitConverter.ToUInt32(X[1], 0)]).Volume = BitConverter.ToInt32(X[2], 0);
                         }
                         catch( Exception )
                         {
@@ -1419,7 +1419,7 @@ namespace VM
                         X[0][0] = 0xFF;
                         try
                         {
-                            ((Microsoft.DirectX.DirectSound.Buffer)((SecondaryBuffer)ExObjects[BitConverter.ToUInt32(X[1], 0)])).Play(0, X[2][0] == 0 ? BufferPlayFlags.Default : BufferPlayFlags.Looping);
+                            ((SecondaryBuffer)ExObjects[BitConverter.ToUInt32(X[1], 0)]).Play(0, X[2][0] == 0 ? BufferPlayFlags.Default : BufferPlayFlags.Looping);
                         }
                         catch( Exception )
                         {
@@ -1432,7 +1432,7 @@ namespace VM
                         X[0][0] = 0xFF;
                         try
                         {
-                            ((Microsoft.DirectX.DirectSound.Buffer)((SecondaryBuffer)ExObjects[BitConverter.ToUInt32(X[1], 0)])).Stop();
+                            ((SecondaryBuffer)ExObjects[BitConverter.ToUInt32(X[1], 0)]).Stop();
                         }
                         catch( Exception )
                         {
