@@ -125,10 +125,9 @@ namespace VM
             desc.Height = 768;
             BackSurf = new Microsoft.DirectX.DirectDraw.Surface(desc, DevDraw);
             BackSurf.Clipper = new Microsoft.DirectX.DirectDraw.Clipper(DevDraw);
-            Clipper backClipper = BackSurf.Clipper;
             // The back buffer clips to its own full size, so draws that extend past the edges are
             // trimmed instead of failing.
-            backClipper.ClipList = new Rectangle[] { new Rectangle(0, 0, 1024, 768) };
+            BackSurf.Clipper.ClipList = new Rectangle[] { new Rectangle(0, 0, 1024, 768) };
             DevSound.SetCooperativeLevel(this, Microsoft.DirectX.DirectSound.CooperativeLevel.Priority);
             X = new byte[16][];
             for( int i = 0; i < 16; i++ ) X[i] = new byte[8];
