@@ -370,9 +370,9 @@ namespace CodeEditBox
                 // The bitmaps are read from the process's current directory, under file names made
                 // of the symbol followed by .bmp.
                 Bitmap b = (Bitmap)Image.FromFile(symbol + ".bmp");
-                // FromArgb(-1) is opaque white, so white pixels become transparent and the symbols
-                // can be drawn over the selection colour.
-                b.MakeTransparent(Color.FromArgb(-1));
+                // White pixels become transparent, so the symbols can be drawn over the selection
+                // colour.
+                b.MakeTransparent(Color.White);
                 FullWidthSymbols.Add(symbol, b);
             }
         }
