@@ -1,4 +1,4 @@
-/* Stand-in for the Windows API calls that the VM (001_VM/src/Form1.cs) makes through DllImport:
+/* Stand-in for the Windows API calls that the VM (VM/src/Form1.cs) makes through DllImport:
  * timeGetTime (winmm.dll); GetWindowLong, AdjustWindowRect, GetCursorPos, SetCursorPos and
  * GetForegroundWindow (user32.dll); GetPrivateProfileString (kernel32). None exists on Linux; the
  * <dllmap> entries in VM.exe.config send the three DLL names to this library, built with gcc as
