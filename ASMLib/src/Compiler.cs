@@ -130,13 +130,13 @@ public static class Compiler {
                                     // rules as a literal.
                                     fn.Lines[i].OutputStmt.RTypes.Add(Compiler.GetImType(cnst.Value.Val));
                                 } else {
-                                    Nullable<VarPair> @var = Compiler.FindVar(fn, rawVal[0].Val);
-                                    if (@var == null) {
+                                    Nullable<VarPair> var = Compiler.FindVar(fn, rawVal[0].Val);
+                                    if (var == null) {
                                         throw new MyException(fn.Lines[i].Ln);
                                     }
                                     fn.Lines[i].OutputStmt.RIsIm.Add(false);
-                                    fn.Lines[i].OutputStmt.RVals.Add(@var.Value.Name);
-                                    fn.Lines[i].OutputStmt.RTypes.Add(@var.Value.Type);
+                                    fn.Lines[i].OutputStmt.RVals.Add(var.Value.Name);
+                                    fn.Lines[i].OutputStmt.RTypes.Add(var.Value.Type);
                                 }
                             }
                         }
@@ -223,13 +223,13 @@ public static class Compiler {
                                     fn.Lines[i].OutputStmt.RVals.Add(cnst.Value.Val);
                                     fn.Lines[i].OutputStmt.RTypes.Add(Compiler.GetImType(cnst.Value.Val));
                                 } else {
-                                    Nullable<VarPair> @var = Compiler.FindVar(fn, rawVal[0].Val);
-                                    if (@var == null) {
+                                    Nullable<VarPair> var = Compiler.FindVar(fn, rawVal[0].Val);
+                                    if (var == null) {
                                         throw new MyException(fn.Lines[i].Ln);
                                     }
                                     fn.Lines[i].OutputStmt.RIsIm.Add(false);
-                                    fn.Lines[i].OutputStmt.RVals.Add(@var.Value.Name);
-                                    fn.Lines[i].OutputStmt.RTypes.Add(@var.Value.Type);
+                                    fn.Lines[i].OutputStmt.RVals.Add(var.Value.Name);
+                                    fn.Lines[i].OutputStmt.RTypes.Add(var.Value.Type);
                                 }
                             }
                         }
